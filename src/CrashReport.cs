@@ -81,7 +81,7 @@ internal static class CrashReport
             {
                 wc.Encoding = Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-                wc.UploadString("https://game-server.example/klient-bledy", "POST", body);
+                wc.UploadString(Config.Website + "klient-bledy", "POST", body);
             }
         }
         catch { /* best effort, never disturb the player */ }

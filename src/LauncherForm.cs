@@ -21,7 +21,7 @@ internal class LauncherForm : Form
 	private const string ClientExe = "bin\\client.exe";
 	private const string Title = "Avalon 15.25";
 
-	private readonly string root, bin, indexFile;
+	private readonly string root, bin, indexFile, clientExe;
 	private Label statusLabel;
 	private Label progressLabel;
 	private RpgProgress progress;
@@ -40,7 +40,8 @@ internal class LauncherForm : Form
 		root = AppDomain.CurrentDomain.BaseDirectory;
 		bin = Path.Combine(root, "bin");
 		indexFile = Path.Combine(bin, "launcher-pliki.txt");
-		Text = "Avalon 15.25";
+		clientExe = Path.Combine(root, Config.ClientExe.Replace('\\', Path.DirectorySeparatorChar));
+		Text = Config.Name;
 		ClientSize = new Size(900, 580);
 		FormBorderStyle = FormBorderStyle.None;
 		StartPosition = FormStartPosition.CenterScreen;
@@ -121,7 +122,7 @@ internal class LauncherForm : Form
 		web.Location = new Point(36, 504); web.Size = new Size(176, 46);
 		web.Click += delegate
 		{
-			try { Process.Start("https://launcher-host.example/"); } catch {}
+			try { Process.Start(Config.Website); } catch {}
 		};
 		Controls.Add(web);
 
@@ -216,9 +217,9 @@ internal class LauncherForm : Form
 			RectangleF title = new RectangleF(40, 48, w - 300, 64);                      // nie wchodz na glowke logo
 			using (SolidBrush dark = new SolidBrush(Color.FromArgb(200, 20, 8, 2)))
 				for (int dx = -2; dx <= 2; dx += 2) for (int dy = -2; dy <= 3; dy += 2)
-					g.DrawString("Avalon 15.25", tf, dark, new RectangleF(title.X + dx, title.Y + dy, title.Width, title.Height), ts);
+					g.DrawString(Config.Name, tf, dark, new RectangleF(title.X + dx, title.Y + dy, title.Width, title.Height), ts);
 			using (LinearGradientBrush lg = new LinearGradientBrush(new RectangleF(title.X, title.Y + 6, title.Width, 48), Rpg.GoldLight, Color.FromArgb(214, 140, 40), LinearGradientMode.Vertical))
-				g.DrawString("Avalon 15.25", tf, lg, title, ts);
+				g.DrawString(Config.Name, tf, lg, title, ts);
 		}}
 
 		// plakietka dolna na postep aktualizacji i przyciski
@@ -281,7 +282,7 @@ internal class LauncherForm : Form
 			using (WebClient wc = new WebClient())
 			{
 				wc.Encoding = Encoding.UTF8;
-				string s = wc.DownloadString("https://launcher-host.example/launcher-status?t=" + DateTime.Now.Ticks);
+				string s = wc.DownloadString(Config.Website + "launcher-status?t=" + DateTime.Now.Ticks);
 				Match mo = Regex.Match(s, @"online=(\d)"), mp = Regex.Match(s, @"players=(\d+)");
 				if (mo.Success)
 				{
@@ -298,7 +299,7 @@ internal class LauncherForm : Form
 			// awaryjnie sam serwer (jesli port 7171 jest dostepny)
 			using (TcpClient tc = new TcpClient())
 			{
-				IAsyncResult ar = tc.BeginConnect("game.launcher-host.example", 7171, null, null);
+				IAsyncResult ar = tc.BeginConnect(Config.Host, Config.StatusPort, null, null);
 				if (!ar.AsyncWaitHandle.WaitOne(3000)) throw new Exception("timeout");
 				tc.EndConnect(ar);
 				result = "◆ Serwer online";
@@ -321,7 +322,7 @@ internal class LauncherForm : Form
 			using (WebClient wc = new WebClient())
 			{
 				wc.Encoding = Encoding.UTF8;
-				text = wc.DownloadString(UpdateBase + "wiadomosci.txt?t=" + DateTime.Now.Ticks);
+				text = wc.DownloadString(Config.UpdateUrl + "wiadomosci.txt?t=" + DateTime.Now.Ticks);
 			}
 			text = text.Replace("\r\n", "\n").Replace("\n", "\r\n").Trim();   // jednolite CRLF
 			if (text.Length == 0) text = "Brak wiadomości.";
@@ -338,10 +339,10 @@ internal class LauncherForm : Form
 		try
 		{
 			string md5;
-			using (WebClient wc = new WebClient()) md5 = wc.DownloadString(UpdateBase + "launcher.txt?t=" + DateTime.Now.Ticks).Trim().ToLowerInvariant();
+			using (WebClient wc = new WebClient()) md5 = wc.DownloadString(Config.UpdateUrl + "launcher.txt?t=" + DateTime.Now.Ticks).Trim().ToLowerInvariant();
 			if (md5.Length != 32 || md5 == Md5Of(exe)) return false;
 			Ui(delegate { progressLabel.Text = "Pobieram nowy launcher..."; });
-			using (WebClient wc = new WebClient()) wc.DownloadFile(UpdateBase + "launcher.bin?t=" + DateTime.Now.Ticks, fresh);
+			using (WebClient wc = new WebClient()) wc.DownloadFile(Config.UpdateUrl + "launcher.bin?t=" + DateTime.Now.Ticks, fresh);
 			if (Md5Of(fresh) != md5) { File.Delete(fresh); return false; }
 			File.Move(exe, old);
 			try { File.Move(fresh, exe); }
@@ -404,15 +405,15 @@ internal class LauncherForm : Form
 	// pliki zapisywane przez klienta (minimapa) — wystarczy, ze istnieja, nie sa zastepowane
 	private static bool KeptByClient(string path)
 	{
-		foreach (string pre in "minimap/".Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+		foreach (string pre in Config.KeepIfExists.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
 			if (path.StartsWith(pre, StringComparison.OrdinalIgnoreCase)) return true;
 		return false;
 	}
 
 	private bool ClientRunning()
 	{
-		string exe = Path.Combine(bin, ClientExe);
-		string name = Path.GetFileNameWithoutExtension(ClientExe);
+		string exe = clientExe;
+		string name = Path.GetFileNameWithoutExtension(exe);
 		foreach (Process p in Process.GetProcessesByName(name))
 		{
 			try { if (String.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase)) return true; }
@@ -430,12 +431,12 @@ internal class LauncherForm : Form
 			using (WebClient wc = new WebClient())
 			{
 				wc.Encoding = Encoding.UTF8;
-				manifest = wc.DownloadString(UpdateBase + "manifest.txt?t=" + DateTime.Now.Ticks);
+				manifest = wc.DownloadString(Config.UpdateUrl + "manifest.txt?t=" + DateTime.Now.Ticks);
 			}
 		}
 		catch
 		{
-			bool grac = File.Exists(Path.Combine(bin, ClientExe));
+			bool grac = File.Exists(clientExe);
 			Finish(grac
 				? "Nie udało się sprawdzić aktualizacji (strona serwera nie odpowiada). Możesz grać na obecnej wersji."
 				: "Brak klienta i nie da się go pobrać. Sprawdź połączenie z serwerem.", grac);
@@ -461,7 +462,7 @@ internal class LauncherForm : Form
 		}
 		if (entries.Count == 0)
 		{
-			Finish("Lista plików na serwerze jest pusta. Możesz grać na obecnej wersji.", File.Exists(Path.Combine(bin, ClientExe)));
+			Finish("Lista plików na serwerze jest pusta. Możesz grać na obecnej wersji.", File.Exists(clientExe));
 			return;
 		}
 
@@ -530,7 +531,7 @@ internal class LauncherForm : Form
 				try
 				{
 					Directory.CreateDirectory(Path.GetDirectoryName(local));
-					using (WebClient wc = new WebClient()) wc.DownloadFile(UpdateBase + "pliki/" + en.Md5 + ".bin", tmp);
+					using (WebClient wc = new WebClient()) wc.DownloadFile(Config.UpdateUrl + "pliki/" + en.Md5 + ".bin", tmp);
 					if (Md5Of(tmp) != en.Md5) throw new Exception("zły plik");
 					if (File.Exists(local)) File.Delete(local);
 					File.Move(tmp, local);
@@ -581,10 +582,10 @@ internal class LauncherForm : Form
 
 	private void StartGame()
 	{
-		string exe = Path.Combine(bin, ClientExe);
+		string exe = clientExe;
 		if (!File.Exists(exe))
 		{
-			MessageBox.Show("Brakuje pliku bin\\" + ClientExe + ". Kliknij \"Sprawdź pliki\".", Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			MessageBox.Show("Brakuje pliku " + Config.ClientExe + ". Kliknij \"Sprawdź pliki\".", Config.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			return;
 		}
 		try
@@ -598,7 +599,7 @@ internal class LauncherForm : Form
 		}
 		catch (Exception ex)
 		{
-			MessageBox.Show("Nie udało się uruchomić gry: " + ex.Message, Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			MessageBox.Show("Nie udało się uruchomić gry: " + ex.Message, Config.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 		}
 	}
 }
