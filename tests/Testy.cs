@@ -1,0 +1,124 @@
+// Tests of the launcher's jobs against the stand-ins in stubs/ (run by tests/run.sh under Xvfb).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+static class Testy
+{
+	static string stubs = Path.GetFullPath("stubs"), o = Path.GetFullPath("stubs/out");
+	static string bin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin");
+	static List<Process> serwery = new List<Process>();
+
+	static int Main()
+	{
+		int ok = 0, zle = 0;
+		foreach (MethodInfo m in typeof(Testy).GetMethods(BindingFlags.Static | BindingFlags.NonPublic))
+		{
+			if (!m.Name.StartsWith("Test")) continue;
+			try { m.Invoke(null, null); ok++; Console.WriteLine("PASS " + m.Name); }
+			catch (TargetInvocationException e) { zle++; Console.WriteLine("FAIL " + m.Name + ": " + e.InnerException); }
+			finally { foreach (Process p in serwery) try { p.Kill(); p.WaitForExit(); } catch {} serwery.Clear(); }
+		}
+		Console.WriteLine(ok + " passed, " + zle + " failed");
+		return zle > 0 ? 1 : 0;
+	}
+
+	static void Serwer(params string[] a)
+	{
+		ProcessStartInfo psi = new ProcessStartInfo("python3", Path.Combine(stubs, "serwery.py") + " " + String.Join(" ", a));
+		psi.UseShellExecute = false;
+		psi.RedirectStandardOutput = true;
+		Process p = Process.Start(psi);
+		serwery.Add(p);
+		Thread.Sleep(700);
+	}
+
+	static string Zrodlo(string wiadomosci)
+	{
+		string z = Path.Combine(o, "t-zrodlo"), www = Path.Combine(o, "t-www");
+		foreach (string d in new[] { z, www }) if (Directory.Exists(d)) Directory.Delete(d, true);
+		Directory.CreateDirectory(Path.Combine(z, "pliki/minimap"));
+		File.Copy(Path.Combine(o, "client.exe"), Path.Combine(z, "pliki/client.exe"));
+		File.WriteAllText(Path.Combine(z, "pliki/minimap/mapa.bin"), "mapa z serwera");
+		File.WriteAllText(Path.Combine(z, "wersja"), "7");
+		if (wiadomosci != null) File.WriteAllText(Path.Combine(z, "wiadomosci.txt"), wiadomosci);
+		return z;
+	}
+
+	// Program.Main on its own thread, as the launcher starts; returns the window once shown
+	static Form Uruchom(out Thread t)
+	{
+		t = new Thread(delegate() { typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null); });
+		t.SetApartmentState(ApartmentState.STA);
+		t.Start();
+		Czekaj(delegate { return Application.OpenForms.Count > 0; });
+		return Application.OpenForms[0];
+	}
+
+	static Control Pole(Form f, string nazwa)
+	{
+		return (Control)typeof(LauncherForm).GetField(nazwa, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+	}
+
+	static string Tekst(Form f, string nazwa)
+	{
+		return (string)f.Invoke((Func<string>)delegate { return Pole(f, nazwa).Text; });
+	}
+
+	static void Czekaj(Func<bool> warunek)
+	{
+		for (int i = 0; i < 300 && !warunek(); i++) Thread.Sleep(100);
+		if (!warunek()) throw new Exception("nie doczekano się");
+	}
+
+	static void Rowne(string oczekiwane, string jest)
+	{
+		if (oczekiwane != jest) throw new Exception("oczekiwano \"" + oczekiwane + "\", jest \"" + jest + "\"");
+	}
+
+	static string Po(Form f, string pole, string poczatkowy)
+	{
+		Czekaj(delegate { return Tekst(f, pole) != poczatkowy; });
+		return Tekst(f, pole);
+	}
+
+	static void Zamknij(Form f, Thread t)
+	{
+		f.Invoke((Action)f.Close);
+		t.Join();
+	}
+
+	static void TestStatusSerwera()
+	{
+		Serwer("strona", o + "/strona.crt", o + "/strona.key", o + "/t-bledy.log");
+		Thread t; Form f = Uruchom(out t);
+		Rowne("◆ Serwer offline", Po(f, "statusLabel", "Sprawdzam serwer..."));
+		Zamknij(f, t);
+		Serwer("gra");
+		TcpClient gracz = new TcpClient("localhost", 7171);
+		f = Uruchom(out t);
+		Rowne("◆ Serwer online   ◆ Graczy online: 1", Po(f, "statusLabel", "Sprawdzam serwer..."));
+		Zamknij(f, t);
+		serwery[0].Kill(); serwery[0].WaitForExit();
+		f = Uruchom(out t);
+		Rowne("◆ Serwer online", Po(f, "statusLabel", "Sprawdzam serwer..."));
+		Zamknij(f, t);
+		gracz.Close();
+	}
+
+	static void TestWiadomosci()
+	{
+		Thread t; Form f = Uruchom(out t);
+		Rowne("Brak wiadomości (strona serwera nie odpowiada).", Po(f, "news", "Wczytuję wiadomości..."));
+		Zamknij(f, t);
+		Serwer("aktualizacje", Zrodlo(" \n"), o + "/t-www");
+		f = Uruchom(out t);
+		Rowne("Brak wiadomości.", Po(f, "news", "Wczytuję wiadomości..."));
+		Zamknij(f, t);
+	}
+}
