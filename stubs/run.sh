@@ -12,7 +12,6 @@ python3 serwery.py gra > $O/gra.log 2>&1 &
 python3 serwery.py discord $O/discord.log > /dev/null 2>&1 &
 trap 'kill $(jobs -p) 2>/dev/null' EXIT INT TERM
 cp $O/libuser32.so ../out/
-export PATH="$PWD/bin:$PATH" PRZEGLADARKA_LOG=$O/przegladarka.log
 Xvfb :7 -screen 0 1024x768x24 > /dev/null 2>&1 &
 sleep 1
 DISPLAY=:7 mono ../out/Launcher.exe &

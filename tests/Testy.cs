@@ -87,6 +87,12 @@ static class Testy
 		return Tekst(f, pole);
 	}
 
+	static void Doczekaj(Form f, string pole, string poczatek)
+	{
+		try { Czekaj(delegate { return Tekst(f, pole).StartsWith(poczatek); }); }
+		catch { throw new Exception("oczekiwano \"" + poczatek + "\", jest \"" + Tekst(f, pole) + "\""); }
+	}
+
 	static void Zamknij(Form f, Thread t)
 	{
 		f.Invoke((Action)f.Close);
@@ -120,5 +126,72 @@ static class Testy
 		f = Uruchom(out t);
 		Rowne("Brak wiadomości.", Po(f, "news", "Wczytuję wiadomości..."));
 		Zamknij(f, t);
+	}
+
+	static void Klik(Form f, string nazwa)
+	{
+		Control c = nazwa == null ? f : Pole(f, nazwa);
+		f.Invoke((Action)delegate { typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty }); });
+	}
+
+	static void TestAktualizacjaGraDiscordAwaria()
+	{
+		if (Directory.Exists(bin)) Directory.Delete(bin, true);
+		Directory.CreateDirectory(Path.Combine(bin, "minimap"));
+		File.WriteAllText(Path.Combine(bin, "minimap/mapa.bin"), "moja mapa");
+		File.WriteAllText(Path.Combine(bin, "stary.txt"), "usunięty z listy");
+		File.WriteAllText(Path.Combine(bin, "launcher-pliki.txt"), "1|1|x|stary.txt\n");
+		foreach (string log in new[] { "t-bledy.log", "t-discord.log" }) File.Delete(Path.Combine(o, log));
+		Serwer("aktualizacje", Zrodlo("Witaj\n"), o + "/t-www");
+		Serwer("strona", o + "/strona.crt", o + "/strona.key", o + "/t-bledy.log");
+		Serwer("discord", o + "/t-discord.log");
+		Thread t; Form f = Uruchom(out t);
+		Doczekaj(f, "progressLabel", "Gra zaktualizowana (wersja 7). Kliknij GRAJ.");
+		Rowne("Witaj", Tekst(f, "news"));
+		Rowne("moja mapa", File.ReadAllText(Path.Combine(bin, "minimap/mapa.bin")));
+		if (File.Exists(Path.Combine(bin, "stary.txt")) || !File.Exists(Path.Combine(bin, "client.exe"))) throw new Exception("pliki bin/ nie zgadzają się z listą");
+		Klik(f, "check");
+		Doczekaj(f, "progressLabel", "Masz najnowszą wersję (wersja 7). Kliknij GRAJ.");
+		Environment.SetEnvironmentVariable("KLIENT_AWARIA", "awaria testowa");
+		Klik(f, "play");
+		Czekaj(delegate { return File.Exists(Path.Combine(o, "t-discord.log")) && File.ReadAllText(Path.Combine(o, "t-discord.log")).Contains("SET_ACTIVITY"); });
+		if (File.Exists(Path.Combine(o, "t-bledy.log"))) throw new Exception("raport przed wyjściem z gry");
+		File.WriteAllText(Path.Combine(bin, "zamknij"), "");
+		t.Join();
+		Environment.SetEnvironmentVariable("KLIENT_AWARIA", null);
+		if (!File.ReadAllText(Path.Combine(o, "t-bledy.log")).Contains("\"tresc\":\"awaria testowa\"")) throw new Exception("brak raportu awarii");
+	}
+
+	static void TestZlyPlikNaSerwerze()
+	{
+		if (Directory.Exists(bin)) Directory.Delete(bin, true);
+		Serwer("aktualizacje", Zrodlo("Witaj"), o + "/t-www");
+		foreach (string p in Directory.GetFiles(o + "/t-www/templates/otsdark/aktualizacje-1525/pliki")) File.AppendAllText(p, "zepsuty");
+		Thread t; Form f = Uruchom(out t);
+		Doczekaj(f, "progressLabel", "Nie udało się pobrać pliku");
+		Zamknij(f, t);
+	}
+
+	static void TestPrzeciaganieOkna()
+	{
+		Thread t; Form f = Uruchom(out t);
+		f.Invoke((Action)delegate { typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 300, 150, 0) }); });
+		if (!f.Visible) throw new Exception("okno zamknięte");
+		Zamknij(f, t);
+	}
+
+	static void TestNowyLauncher()
+	{
+		string inst = Path.Combine(o, "t-inst"), z = Zrodlo(null);
+		if (Directory.Exists(inst)) Directory.Delete(inst, true);
+		Directory.CreateDirectory(inst);
+		File.Copy(Path.GetFullPath("out/Launcher.exe"), Path.Combine(inst, "Launcher.exe"));
+		File.Copy(Path.GetFullPath("out/Launcher.exe"), Path.Combine(z, "launcher.exe"));
+		File.AppendAllText(Path.Combine(z, "launcher.exe"), "nowy");
+		Serwer("aktualizacje", z, o + "/t-www");
+		Process.Start("mono", Path.Combine(inst, "Launcher.exe"));
+		Czekaj(delegate { return File.Exists(Path.Combine(inst, "Launcher.exe.old")) && File.ReadAllText(Path.Combine(inst, "Launcher.exe")).EndsWith("nowy"); });
+		Czekaj(delegate { return File.Exists(Path.Combine(inst, "bin/client.exe")); });   // nowy launcher wstal i aktualizuje
+		Process.Start("pkill", "-f t-inst/Launcher.exe").WaitForExit();
 	}
 }

@@ -9,4 +9,4 @@ sed 's/%%DISCORD_APP_ID%%/123456789/' src/Config.cs > tests/out/Config.cs
 mcs -nologo -out:tests/out/Testy.exe -main:Testy -r:System.Windows.Forms -r:System.Drawing \
 	tests/Testy.cs tests/out/Config.cs $(ls src/*.cs | grep -v Config.cs)
 cp stubs/out/libuser32.so tests/out/
-PATH="$PWD/stubs/bin:$PATH" PRZEGLADARKA_LOG=$PWD/stubs/out/przegladarka.log xvfb-run -a mono tests/out/Testy.exe
+xvfb-run -a mono tests/out/Testy.exe
