@@ -10,6 +10,8 @@ done
 if [ ! -f out/strona.key ]; then
 	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=game-server.example \
 		-addext subjectAltName=DNS:game-server.example -keyout out/strona.key -out out/strona.crt 2>/dev/null
+fi
+if ! cmp -s out/strona.crt /usr/local/share/ca-certificates/stub-strona.crt; then
 	cp out/strona.crt /usr/local/share/ca-certificates/stub-strona.crt
 	update-ca-certificates >/dev/null 2>&1
 	cert-sync /etc/ssl/certs/ca-certificates.crt >/dev/null
