@@ -22,13 +22,13 @@ def aktualizacje(src, out):
 			shutil.copyfile(p, os.path.join(base, "pliki", md5 + ".bin"))
 			lines.append("%s %d %s" % (md5, os.path.getsize(p), os.path.relpath(p, pliki).replace(os.sep, "/")))
 	open(os.path.join(base, "manifest.txt"), "w").write("\n".join(lines) + "\n")
-	for n in ("wiadomosci.txt",):
-		if os.path.exists(os.path.join(src, n)): shutil.copyfile(os.path.join(src, n), os.path.join(base, n))
+	if os.path.exists(os.path.join(src, "wiadomosci.txt")):
+		shutil.copyfile(os.path.join(src, "wiadomosci.txt"), os.path.join(base, "wiadomosci.txt"))
 	if os.path.exists(os.path.join(src, "launcher.exe")):
 		shutil.copyfile(os.path.join(src, "launcher.exe"), os.path.join(base, "launcher.bin"))
 		open(os.path.join(base, "launcher.txt"), "w").write(hashlib.md5(open(os.path.join(src, "launcher.exe"), "rb").read()).hexdigest())
 	handler = lambda *a: Logged(*a, directory=out)
-	http.server.ThreadingHTTPServer(("", 8080), handler).serve_forever()
+	gotowy(http.server.ThreadingHTTPServer(("", 8080), handler)).serve_forever()
 
 class Logged(http.server.SimpleHTTPRequestHandler):
 	def log_message(self, fmt, *args):
@@ -59,7 +59,7 @@ def strona(cert, key, log):
 	ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 	ctx.load_cert_chain(cert, key)
 	srv.socket = ctx.wrap_socket(srv.socket, server_side=True)
-	srv.serve_forever()
+	gotowy(srv).serve_forever()
 
 def gra():
 	players = set()
@@ -74,7 +74,7 @@ def gra():
 			finally:
 				players.discard(self)
 	socketserver.ThreadingTCPServer.allow_reuse_address = True
-	socketserver.ThreadingTCPServer(("", 7171), Gracz).serve_forever()
+	gotowy(socketserver.ThreadingTCPServer(("", 7171), Gracz)).serve_forever()
 
 def discord(log):
 	path = os.path.join(os.environ.get("TMPDIR", "/tmp"), "CoreFxPipe_discord-ipc-0")
@@ -82,6 +82,7 @@ def discord(log):
 	srv = socket.socket(socket.AF_UNIX)
 	srv.bind(path)
 	srv.listen()
+	gotowy(srv)
 	while True:
 		c, _ = srv.accept()
 		threading.Thread(target=rozmowa, args=(c, log), daemon=True).start()
@@ -96,6 +97,10 @@ def rozmowa(c, log):
 		with open(log, "a") as l: l.write("%d %s\n" % (op, body))
 		reply = b'{"evt":"READY"}' if op == 0 else body.encode()
 		c.sendall(struct.pack("<ii", 1, len(reply)) + reply)
+
+def gotowy(srv):
+	print("gotowy", flush=True)   # listening: the caller may connect now
+	return srv
 
 if __name__ == "__main__":
 	globals()[sys.argv[1]](*sys.argv[2:])

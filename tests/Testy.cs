@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -22,7 +23,12 @@ static class Testy
 			if (!m.Name.StartsWith("Test")) continue;
 			try { m.Invoke(null, null); ok++; Console.WriteLine("PASS " + m.Name); }
 			catch (TargetInvocationException e) { zle++; Console.WriteLine("FAIL " + m.Name + ": " + e.InnerException); }
-			finally { foreach (Process p in serwery) try { p.Kill(); p.WaitForExit(); } catch {} serwery.Clear(); }
+			finally
+			{
+				foreach (Form f in new List<Form>(Application.OpenForms.Cast<Form>())) try { f.Invoke((Action)f.Close); } catch {}
+				foreach (Process p in serwery) try { p.Kill(); p.WaitForExit(); } catch {}
+				serwery.Clear();
+			}
 		}
 		Console.WriteLine(ok + " passed, " + zle + " failed");
 		return zle > 0 ? 1 : 0;
@@ -35,7 +41,7 @@ static class Testy
 		psi.RedirectStandardOutput = true;
 		Process p = Process.Start(psi);
 		serwery.Add(p);
-		Thread.Sleep(700);
+		p.StandardOutput.ReadLine();   // "gotowy"
 	}
 
 	static string Zrodlo(string wiadomosci)
@@ -130,8 +136,12 @@ static class Testy
 
 	static void Klik(Form f, string nazwa)
 	{
-		Control c = nazwa == null ? f : Pole(f, nazwa);
-		f.Invoke((Action)delegate { typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty }); });
+		Zdarzenie(f, Pole(f, nazwa), "OnClick", EventArgs.Empty);
+	}
+
+	static void Zdarzenie(Form f, Control c, string metoda, EventArgs e)
+	{
+		f.Invoke((Action)delegate { typeof(Control).GetMethod(metoda, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { e }); });
 	}
 
 	static void TestAktualizacjaGraDiscordAwaria()
@@ -175,7 +185,7 @@ static class Testy
 	static void TestPrzeciaganieOkna()
 	{
 		Thread t; Form f = Uruchom(out t);
-		f.Invoke((Action)delegate { typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 300, 150, 0) }); });
+		Zdarzenie(f, f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 150, 0));
 		if (!f.Visible) throw new Exception("okno zamknięte");
 		Zamknij(f, t);
 	}
