@@ -182,12 +182,55 @@ static class Testy
 		Zamknij(f, t);
 	}
 
-	static void TestPrzeciaganieOkna()
+	// Mono 6.8 nie uruchamia przeglądarki dla Process.Start(url) (zawsze "Cannot find the specified file"): okno ma zostać
+	static void TestPrzeciaganieOknaIStronaWww()
 	{
 		Thread t; Form f = Uruchom(out t);
 		Zdarzenie(f, f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 150, 0));
+		Zdarzenie(f, f.Controls.Cast<Control>().First(c => c.Text == "Strona WWW"), "OnClick", EventArgs.Empty);
 		if (!f.Visible) throw new Exception("okno zamknięte");
 		Zamknij(f, t);
+	}
+
+	static void Klient()
+	{
+		if (Directory.Exists(bin)) Directory.Delete(bin, true);
+		Directory.CreateDirectory(bin);
+		File.Copy(Path.Combine(o, "client.exe"), Path.Combine(bin, "client.exe"));
+	}
+
+	static void TestIndeksPlikow()
+	{
+		Klient();
+		Directory.CreateDirectory(Path.Combine(bin, "minimap"));
+		File.WriteAllText(Path.Combine(bin, "minimap/mapa.bin"), "moja mapa");
+		FileInfo fi = new FileInfo(Path.Combine(bin, "client.exe"));
+		File.WriteAllText(Path.Combine(bin, "launcher-pliki.txt"), fi.Length + "|" + fi.LastWriteTimeUtc.Ticks + "|" + new string('0', 32) + "|client.exe\n");
+		Serwer("aktualizacje", Zrodlo(null), o + "/t-www");
+		Thread t; Form f = Uruchom(out t);
+		Doczekaj(f, "progressLabel", "Gra zaktualizowana");   // md5 wzięte z listy, nie liczone: plik pobrany jeszcze raz
+		Zamknij(f, t);
+	}
+
+	static void TestGraBezKlientaIBezAwarii()
+	{
+		Klient();
+		File.WriteAllText(Path.Combine(bin, "crashreport.log"), "stara awaria\n");
+		File.Delete(Path.Combine(o, "t-bledy.log"));
+		Serwer("strona", o + "/strona.crt", o + "/strona.key", o + "/t-bledy.log");
+		Thread t; Form f = Uruchom(out t);
+		Doczekaj(f, "progressLabel", "Nie udało się sprawdzić aktualizacji");
+		File.Move(Path.Combine(bin, "client.exe"), Path.Combine(bin, "client.bak"));
+		f.BeginInvoke((Action)delegate { Klik(f, "play"); });
+		Czekaj(delegate { return Application.OpenForms.Count > 1; });
+		Form m = Application.OpenForms[1];
+		Rowne("Brakuje pliku bin\\client.exe. Kliknij \"Sprawdź pliki\".", (string)m.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m));
+		m.Invoke((Action)m.Close);
+		File.Move(Path.Combine(bin, "client.bak"), Path.Combine(bin, "client.exe"));
+		Klik(f, "play");
+		File.WriteAllText(Path.Combine(bin, "zamknij"), "");
+		t.Join();
+		if (File.Exists(Path.Combine(o, "t-bledy.log"))) throw new Exception("raport bez nowej awarii");
 	}
 
 	static void TestNowyLauncher()
