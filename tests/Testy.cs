@@ -212,6 +212,20 @@ static class Testy
 		Zamknij(f, t);
 	}
 
+	static void TestAktualizacjaPrzyWlaczonejGrze()
+	{
+		if (Directory.Exists(bin)) Directory.Delete(bin, true);
+		Directory.CreateDirectory(bin);
+		File.Copy("/bin/sleep", Path.Combine(bin, "client.exe"));   // natywny: Mono widzi go pod nazwą client
+		Process.Start("chmod", "+x " + Path.Combine(bin, "client.exe")).WaitForExit();
+		Process gra = Process.Start(Path.Combine(bin, "client.exe"), "60");
+		Serwer("aktualizacje", Zrodlo(null), o + "/t-www");
+		Thread t; Form f = Uruchom(out t);
+		Doczekaj(f, "progressLabel", "Jest aktualizacja, ale gra jest włączona.");
+		Zamknij(f, t);
+		gra.Kill(); gra.WaitForExit();
+	}
+
 	static void TestGraBezKlientaIBezAwarii()
 	{
 		Klient();
@@ -222,10 +236,11 @@ static class Testy
 		Doczekaj(f, "progressLabel", "Nie udało się sprawdzić aktualizacji");
 		File.Move(Path.Combine(bin, "client.exe"), Path.Combine(bin, "client.bak"));
 		f.BeginInvoke((Action)delegate { Klik(f, "play"); });
-		Czekaj(delegate { return Application.OpenForms.Count > 1; });
+		Czekaj(delegate { return Application.OpenForms.Count > 1 && Application.OpenForms[1].Visible; });
 		Form m = Application.OpenForms[1];
 		Rowne("Brakuje pliku bin\\client.exe. Kliknij \"Sprawdź pliki\".", (string)m.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m));
 		m.Invoke((Action)m.Close);
+		Thread.Sleep(1000);   // jak użytkownik: Mono gubi wyjście z Application.Run, gdy okno zamknąć tuż po komunikacie
 		File.Move(Path.Combine(bin, "client.bak"), Path.Combine(bin, "client.exe"));
 		Klik(f, "play");
 		File.WriteAllText(Path.Combine(bin, "zamknij"), "");
