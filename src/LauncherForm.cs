@@ -148,6 +148,7 @@ internal class LauncherForm : Form
 			new Thread(CheckServer) { IsBackground = true }.Start();
 			new Thread(LoadNews) { IsBackground = true }.Start();
 			progressLabel.Text = "Sprawdzam launcher...";
+			busy = true; check.Enabled = false;                               // bez drugiej aktualizacji w tym czasie
 			new Thread(delegate()
 			{
 				// nowy launcher wchodzi sam, bez pytania

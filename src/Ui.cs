@@ -482,10 +482,9 @@ internal class NewsView : Control
 
     protected override void OnMouseWheel(MouseEventArgs e)
     {
-        // Integer division counts whole 120-unit notches, each worth 48 px, so one notch down
-        // (Delta −120) adds 48 to the offset. Deltas smaller than 120 truncate to zero and do not
-        // scroll.
-        ScrollTo(offset - (e.Delta / 120) * 48);
+        // Each 120-unit notch is worth 48 px, so one notch down (Delta −120) adds 48 to the offset;
+        // smaller deltas from touchpads scroll in proportion.
+        ScrollTo(offset - e.Delta * 48 / 120);
         base.OnMouseWheel(e);
     }
 
