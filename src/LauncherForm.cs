@@ -233,7 +233,7 @@ internal class LauncherForm : Form
 			g.DrawLine(div, plaque.Left + 24, 490, plaque.Right - 24, 490);
 		Rpg.Gem(g, new PointF(w / 2F, 490), 6F, Color.FromArgb(150, 70, 230));
 		foreach (PointF c in new[] { new PointF(plaque.Left, plaque.Top), new PointF(plaque.Right, plaque.Top), new PointF(plaque.Left, plaque.Bottom), new PointF(plaque.Right, plaque.Bottom) })
-			Rpg.Gem(g, c, 6F, Color.FromArgb(214, 166, 74));
+			Rpg.Gem(g, c, 6F, Rpg.Gold);
 
 		// tabliczka pod statusem
 		if (statusLabel != null)
@@ -261,7 +261,7 @@ internal class LauncherForm : Form
 		using (StringFormat sf = new StringFormat()) { sf.Alignment = StringAlignment.Center; sf.LineAlignment = StringAlignment.Center;
 			Rpg.ShadowText(g, "Wiadomości", tf, Rpg.GoldLight, tab, sf); }
 		foreach (PointF c in new[] { new PointF(NewsBox.Left, NewsBox.Top), new PointF(NewsBox.Right, NewsBox.Top), new PointF(NewsBox.Left, NewsBox.Bottom), new PointF(NewsBox.Right, NewsBox.Bottom) })
-			Rpg.Gem(g, c, 7F, Color.FromArgb(214, 166, 74));
+			Rpg.Gem(g, c, 7F, Rpg.Gold);
 	}
 
 	private void Ui(Action a)

@@ -395,8 +395,7 @@ internal class RpgProgress : Control
 internal class NewsView : Control
 {
     /// <summary>
-    /// Width of the scrollbar strip at the right edge; the same constant is also the blue channel
-    /// of the track's darker colour.
+    /// Width of the scrollbar strip at the right edge.
     /// </summary>
     const int Bar = 16;
     /// <summary>
@@ -577,7 +576,7 @@ internal class NewsView : Control
         RectangleF track = new RectangleF(tr.X + 3, tr.Y + 1, tr.Width - 6, tr.Height - 2);
         using (GraphicsPath tpath = Rpg.Plaque(track, 4f))
         using (LinearGradientBrush tb = new LinearGradientBrush(track,
-                   Color.FromArgb(10, 6, Bar), Color.FromArgb(28, 18, 40), LinearGradientMode.Horizontal))
+                   Color.FromArgb(10, 6, 16), Color.FromArgb(28, 18, 40), LinearGradientMode.Horizontal))
         {
             g.FillPath(tb, tpath);
             using (Pen tp = new Pen(Color.FromArgb(150, Rpg.GoldDark), 1f)) g.DrawPath(tp, tpath);
