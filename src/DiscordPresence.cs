@@ -78,8 +78,7 @@ internal static class DiscordPresence
                 pipe = s;
                 Send(0, "{\"v\":1,\"client_id\":\"" + Esc(Config.DiscordAppId) + "\"}");
                 Read();
-                string url = Config.Website;
-                string host = new Uri(url).Host;
+                string host = new Uri(Config.Website).Host;
                 string activity =
                     "{\"details\":\"" + Esc(Config.Name) + " - Tibia 15.25\"," +
                     "\"state\":\"" + Esc(host) + "\"," +
@@ -87,7 +86,7 @@ internal static class DiscordPresence
                     "\"assets\":{\"large_image\":\"discord-logo\"," +
                     "\"large_text\":\"" + Esc(Config.Name) + "\"}," +
                     "\"buttons\":[{\"label\":\"Zagraj na " + Esc(Config.Name) +
-                    "\",\"url\":\"" + Esc(url) + "\"}]}";
+                    "\",\"url\":\"" + Esc(Config.Website) + "\"}]}";
                 Send(1, "{\"cmd\":\"SET_ACTIVITY\",\"args\":{\"pid\":" + pid +
                     ",\"activity\":" + activity + "},\"nonce\":\"" + Guid.NewGuid() + "\"}");
                 Read();

@@ -246,10 +246,10 @@ internal class LauncherForm : Form
 		}
 
 		// ramka i naglowek nad panelem news, klejnoty w rogach ramki
-		using (GraphicsPath gp = Rpg.Plaque((RectangleF)NewsBox, 16F))
+		using (GraphicsPath gp = Rpg.Plaque(NewsBox, 16F))
 		using (SolidBrush b = new SolidBrush(Rpg.Panel))
 			g.FillPath(b, gp);
-		Rpg.Frame(g, (RectangleF)NewsBox, 16F, 4F);
+		Rpg.Frame(g, NewsBox, 16F, 4F);
 		RectangleF tab = new RectangleF(NewsBox.Left + NewsBox.Width / 2F - 110, NewsBox.Y - 14, 220, 34);
 		using (GraphicsPath gp = Rpg.Plaque(tab, 10F))
 		using (LinearGradientBrush b = new LinearGradientBrush(tab, Color.FromArgb(84, 48, 116), Color.FromArgb(38, 22, 54), LinearGradientMode.Vertical))
@@ -311,8 +311,7 @@ internal class LauncherForm : Form
 			result = "◆ Serwer offline (albo nie da się z nim połączyć)";
 			col = Color.FromArgb(240, 122, 122);
 		}
-		string r = result; Color c2 = col;
-		Ui(delegate { statusLabel.Text = r; statusLabel.ForeColor = c2; });
+		Ui(delegate { statusLabel.Text = result; statusLabel.ForeColor = col; });
 	}
 
 	private void LoadNews()
@@ -413,11 +412,10 @@ internal class LauncherForm : Form
 
 	private bool ClientRunning()
 	{
-		string exe = clientExe;
-		string name = Path.GetFileNameWithoutExtension(exe);
+		string name = Path.GetFileNameWithoutExtension(clientExe);
 		foreach (Process p in Process.GetProcessesByName(name))
 		{
-			try { if (String.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase)) return true; }
+			try { if (String.Equals(p.MainModule.FileName, clientExe, StringComparison.OrdinalIgnoreCase)) return true; }
 			catch { return true; }
 		}
 		return false;
@@ -583,16 +581,15 @@ internal class LauncherForm : Form
 
 	private void StartGame()
 	{
-		string exe = clientExe;
-		if (!File.Exists(exe))
+		if (!File.Exists(clientExe))
 		{
 			MessageBox.Show("Brakuje pliku " + Config.ClientExe + ". Kliknij \"Sprawdź pliki\".", Config.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			return;
 		}
 		try
 		{
-			ProcessStartInfo psi = new ProcessStartInfo(exe);
-			psi.WorkingDirectory = Path.GetDirectoryName(exe);
+			ProcessStartInfo psi = new ProcessStartInfo(clientExe);
+			psi.WorkingDirectory = Path.GetDirectoryName(clientExe);
 			psi.UseShellExecute = false;
 			CrashReport.Prepare(bin);
 			Program.Game = Process.Start(psi);
